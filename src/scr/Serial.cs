@@ -504,7 +504,8 @@ namespace SW_MOTE
                     myTimer.Stop();
                     System.Threading.Thread.Sleep(200);
                     byte[] c2 = new byte[serial.BytesToRead];
-                    serial.Read(c2, 0, c2.Length);
+                    if (c2.Length > 0) //no Mono, Read de 0 bytes espera para sempre
+                        serial.Read(c2, 0, c2.Length);
                     int count = 0;
                     while (c2.Length != 0 & count < 50)
                     {
@@ -717,7 +718,7 @@ namespace SW_MOTE
         {
             byte[] pkg = new byte[] { 0x41, 0x54, 0x2b, 0x41, 0x54, 0x55, 0x41, 0x4c, 0x49, 0x5a, 0x41, 0x46, 0x57, 0x3d, 0x01, (byte)(line.Length + 5), 0XFC };
             byte[] termination = new byte[2];
-            byte[] arrayLinha = new byte[pkg.Length + (byte)line.Length];
+            byte[] arrayLinha = new byte[pkg.Length + (byte)line.Length + termination.Length];
                         
             Array.Copy(pkg, 0, arrayLinha, 0, pkg.Length);
             Array.Copy(line, 0, arrayLinha, pkg.Length, line.Length);
