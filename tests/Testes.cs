@@ -242,10 +242,13 @@ namespace SW_MOTE
             File.WriteAllLines(janela.txtArquivo.Text, registrosHEX);
             List<byte[]> quadros = new List<byte[]>();
             int total = 0;
+            DateTime limite = DateTime.Now.AddSeconds(10);
             System.Windows.Forms.Timer confirma = new System.Windows.Forms.Timer();
             confirma.Interval = 10;
             confirma.Tick += (s, e) =>
             {
+                if (DateTime.Now > limite)
+                    janela.FinalizaConexao(); //sem resposta a Janela esperaria para sempre
                 byte[] quadro = mote.Le();
                 if (quadro.Length == 0)
                     return;
