@@ -14,7 +14,7 @@ build:
 
 test: build
 	timeout 900 xvfb-run -a env LD_PRELOAD=$(PTY) mono $(PACOTES)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
-		$(TESTES)/SW_MOTE.Tests.dll -noshadow -parallel none
+		$(TESTES)/SW_MOTE.Tests.dll -noshadow
 
 run: build
 	python3 stubs/mote/mote.py & sleep 1; $(TELA) env LD_PRELOAD=$(PTY) mono $(SAIDA)/SW_MOTE.exe; kill $$!

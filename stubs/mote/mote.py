@@ -181,8 +181,10 @@ def main():
         for fd in select.select(list(portas), [], [])[0]:
             porta = portas[fd]
             porta[2] += os.read(fd, 4096)
-            while porta[2] and tamanho(porta[0], porta[2]):
+            while porta[2]:
                 n = tamanho(porta[0], porta[2])
+                if not n:
+                    break
                 q, porta[2] = porta[2][:n], porta[2][n:]
                 if porta[0] == 'GERADOR':
                     print('GERADOR:', q.decode('ascii', 'replace').strip())
