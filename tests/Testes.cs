@@ -90,6 +90,8 @@ namespace SW_MOTE
             Assert.False(janela.btnConectar.Enabled);
             mote.Envia("OLA MOTE");
             EsperaNoLog("RX: OLA MOTE");
+            moteCMD.Envia("OK");
+            EsperaNoLog("RX: 4F 4B");
             Clica(janela, "Desconectar");
             Assert.Null(janela.serialMOTE);
             Assert.True(janela.btnConectar.Enabled);
@@ -304,14 +306,61 @@ namespace SW_MOTE
         [Fact]
         public void CalibracaoComGeradorEModulador()
         {
+            janela.CalibOk_TLI0 = janela.CalibOk_TLI1 = 1;
+            int mensagens = 0;
+            System.Windows.Forms.Timer fechaMensagem = new System.Windows.Forms.Timer();
+            fechaMensagem.Interval = 100;
+            fechaMensagem.Tick += (s, e) => Application.OpenForms.Cast<Form>().Where(f => f != janela).ToList().ForEach(f => { f.Close(); mensagens++; });
+            //O modulador responde a cada quadro; se a calibração não termina, segue enviando para destravar a Janela
+            bool fim = false, travou = false;
+            DateTime limite = DateTime.MaxValue;
+            Thread modulador = new Thread(() =>
+            {
+                while (!fim)
+                {
+                    travou |= DateTime.Now > limite;
+                    if (moteCMD.Le().Length > 0 || DateTime.Now > limite)
+                        moteCMD.Envia("OK");
+                    Thread.Sleep(10);
+                }
+            });
+            FieldInfo passo = typeof(Serial).GetField("passo_gerador", BindingFlags.NonPublic | BindingFlags.Instance);
             Clica(janela, "Calibrar");
             try
             {
                 Assert.Equal(":CFRQ 902660KHZ\n", gerador.RecebeTexto(16));
                 Assert.True(CRCDoModulador(moteCMD.Recebe(26)));
+                modulador.Start();
+                fechaMensagem.Start();
+                //Vai ao fim da calibração duas vezes, a segunda depois de conectar de novo
+                for (int vez = 1; vez <= 2; vez++)
+                {
+                    if (vez == 2)
+                    {
+                        Clica(janela, "Desconectar");
+                        Clica(janela, "Conectar");
+                        janela.fimCalibra = 0;
+                        Clica(janela, "Calibrar");
+                    }
+                    limite = DateTime.Now.AddSeconds(10);
+                    passo.SetValue(janela.serialMOTECMD, 68);
+                    Assert.True(Espera(() => janela.fimCalibra == 1));
+                    Assert.False(travou);
+                    Assert.Equal(2 * vez, mensagens); //TLI 2 e TLI 3 reprovados
+                }
+                //Desconectar no meio da calibração: o passo seguinte acha a porta do gerador fechada
+                Clica(janela, "Calibrar");
+                Serial calibracao = janela.serialMOTECMD;
+                Assert.True(Espera(() => (int)passo.GetValue(calibracao) == 2));
+                Clica(janela, "Desconectar");
+                Assert.True(Espera(() => mensagens == 5));
             }
             finally
             {
+                fim = true;
+                if (modulador.IsAlive)
+                    modulador.Join();
+                fechaMensagem.Stop();
                 ((System.Windows.Forms.Timer)typeof(Serial).GetField("myTimer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Stop();
             }
         }

@@ -21,6 +21,8 @@ namespace SW_MOTE
         public int RSSIcountEnd = 0;
         public int CalibOk_TLI0 = 0;
         public int CalibOk_TLI1 = 0;
+        public int CalibOk_TLI2 = 0;
+        public int CalibOk_TLI3 = 0;
         public int fimCalibra = 0;
         public int end_ack = 0;
         public int aguarda_ack = 0;
@@ -323,11 +325,14 @@ namespace SW_MOTE
 
         private void timerRecepcao_Tick(object sender, EventArgs e)
         {
-            if (portaMOTE != null && portaMOTE.IsOpen && portaMOTE.BytesToRead > 0)
+            foreach (SerialPort porta in new SerialPort[] { portaMOTE, portaMOTECMD })
             {
-                object evento = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance,
-                    null, new object[] { SerialData.Chars }, null);
-                recebeDados.Invoke(portaMOTE, new object[] { evento });
+                if (porta != null && porta.IsOpen && porta.BytesToRead > 0)
+                {
+                    object evento = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs), BindingFlags.NonPublic | BindingFlags.Instance,
+                        null, new object[] { SerialData.Chars }, null);
+                    recebeDados.Invoke(porta, new object[] { evento });
+                }
             }
         }
 

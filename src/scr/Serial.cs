@@ -31,6 +31,7 @@ namespace SW_MOTE
 
         private static System.Windows.Forms.Timer myTimer = new System.Windows.Forms.Timer();
         private static System.Windows.Forms.Timer myTimer2 = new System.Windows.Forms.Timer();
+        private static EventHandler myTimerTick;
         private static bool exitFlag = false;
 
         System.IO.Ports.SerialPort serial;
@@ -436,7 +437,9 @@ namespace SW_MOTE
             this.serialgerador = serialgerador;
             serialMOTE = serial;
             myTimer.Interval = 200;
-            myTimer.Tick += new EventHandler(AutoCalTimer);
+            myTimer.Tick -= myTimerTick; //o timer é estático: só a calibração atual fica nele
+            myTimerTick = new EventHandler(AutoCalTimer);
+            myTimer.Tick += myTimerTick;
             passo_gerador = 0;
             dif_gerador = 200;
             freq_gerador = 902450;
@@ -470,7 +473,15 @@ namespace SW_MOTE
                 else
                     freq_gerador = 902460 + dif_gerador;
 
-                serialgerador.serial.Write(String.Format(":CFRQ {0}KHZ\n", freq_gerador));
+                try
+                {
+                    serialgerador.serial.Write(String.Format(":CFRQ {0}KHZ\n", freq_gerador));
+                }
+                catch (Exception)
+                {
+                    myTimer.Stop();
+                    System.Windows.Forms.MessageBox.Show("A porta do gerador está fechada");
+                }
                 System.Threading.Thread.Sleep(500);
             }
             else
@@ -507,9 +518,10 @@ namespace SW_MOTE
                     if (c2.Length > 0) //no Mono, Read de 0 bytes espera para sempre
                         serial.Read(c2, 0, c2.Length);
                     int count = 0;
-                    while (c2.Length != 0 & count < 50)
+                    while (serial.BytesToRead != 0 & count < 50)
                     {
                         System.Threading.Thread.Sleep(100);
+                        c2 = new byte[serial.BytesToRead];
                         serial.Read(c2, 0, c2.Length);
                         count++;
                     }
@@ -518,9 +530,9 @@ namespace SW_MOTE
                         System.Windows.Forms.MessageBox.Show("TLI 0 Reprovado");
                     if (janela.CalibOk_TLI1 == 0)
                         System.Windows.Forms.MessageBox.Show("TLI 1 Reprovado");
-                    if (janela.CalibOk_TLI0 == 0)
+                    if (janela.CalibOk_TLI2 == 0)
                         System.Windows.Forms.MessageBox.Show("TLI 2 Reprovado");
-                    if (janela.CalibOk_TLI1 == 0)
+                    if (janela.CalibOk_TLI3 == 0)
                         System.Windows.Forms.MessageBox.Show("TLI 3 Reprovado");
                     janela.fimCalibra = 1;
                 }
@@ -918,16 +930,16 @@ namespace SW_MOTE
                     MessageBox.Show("Erro!");
                     return;
                 }
-                //Serial secundária;
-                if (serial.PortName == janela.Get_COM_MOTE_CMD())
-                {
-                    if (serial.BytesToRead == 0)
-                        return;
-                    byte[] c3 = new byte[serial.BytesToRead];
-                    Console.WriteLine("OutBuff = " + BitConverter.ToString(c3, 0, c3.Length));
-                    serial.Read(c3, 0, c3.Length);
-                    janela.SetText("RX: " + BitConverter.ToString(c3).Replace('-', ' ') + "\n", Color.DarkGreen);
-                }
+            }
+            //Serial secundária;
+            if (serial.PortName == janela.Get_COM_MOTE_CMD())
+            {
+                if (serial.BytesToRead == 0)
+                    return;
+                byte[] c3 = new byte[serial.BytesToRead];
+                Console.WriteLine("OutBuff = " + BitConverter.ToString(c3, 0, c3.Length));
+                serial.Read(c3, 0, c3.Length);
+                janela.SetText("RX: " + BitConverter.ToString(c3).Replace('-', ' ') + "\n", Color.DarkGreen);
             }
 
 
