@@ -151,7 +151,7 @@ namespace SW_MOTE
         }
         public void Aciona_Pino(byte pino, byte aux)
         {
-            byte[] pkg = new byte[] { 0x01, 0x07, 0x42, pino, aux, 0x00, 00 };
+            byte[] pkg = new byte[] { 0x01, 0x07, 0x42, pino, aux, 0x00, 0x00 };
             enviaSerial(ref pkg);
         }
         public void Confirma_pacote(byte status)
@@ -448,7 +448,6 @@ namespace SW_MOTE
 
         public void AutoCalTimer(Object myObject, EventArgs myEventArgs)
         {
-            byte[] pkg = new byte[100];
             byte NUM_PKTS = 0xED;
 
             DateTime startDate = DateTime.Now;
@@ -612,7 +611,6 @@ namespace SW_MOTE
             janela.RSSI_request = 1;
             this.serialgerador = serialgerador;
             serialMOTE = serial;
-            byte[] pkg = new byte[100];
             byte NUM_PKTS = 0x78;
             int posicao = 0;
             byte[] pkt = new byte[256];
@@ -644,8 +642,6 @@ namespace SW_MOTE
         }
         public void RSSITimer(Object myObject, EventArgs myEventArgs)
         {
-            byte[] pkg = new byte[100];
-            byte NUM_PKTS = 0x78;
         }
 
         public void ToggleRele(int leituraRele,bool ReleState)
@@ -728,7 +724,7 @@ namespace SW_MOTE
 
         public void Transmite_FW(byte[] line)
         {
-            byte[] pkg = new byte[] { 0x41, 0x54, 0x2b, 0x41, 0x54, 0x55, 0x41, 0x4c, 0x49, 0x5a, 0x41, 0x46, 0x57, 0x3d, 0x01, (byte)(line.Length + 5), 0XFC };
+            byte[] pkg = new byte[] { 0x41, 0x54, 0x2b, 0x41, 0x54, 0x55, 0x41, 0x4c, 0x49, 0x5a, 0x41, 0x46, 0x57, 0x3d, 0x01, (byte)(line.Length + 5), 0xFC };
             byte[] termination = new byte[2];
             byte[] arrayLinha = new byte[pkg.Length + (byte)line.Length + termination.Length];
                         
@@ -849,7 +845,6 @@ namespace SW_MOTE
                    if ((c2[0] == 'P') & (LeituraLorawan == 1))
                     {
                         String data = Janela.ByteArrayToString(c2);
-                        byte[] array = Janela.StringToByteArray(data);
 
                         byte[] asciiBytes = System.Text.Encoding.ASCII.GetBytes(data);
                         
@@ -888,7 +883,7 @@ namespace SW_MOTE
 
                     if (c2[0] == 0x01 && c2[2] == 0xFC)
                     {
-                        int tamanhoTotal = ((int)c2[5] << 8) + c2[6];
+                        int tamanhoTotal = (c2[5] << 8) + c2[6];
                         if (c2[4] == 0 && tamanhoTotal == janela.end_ack)
                         {
                             janela.aguarda_ack = 1;

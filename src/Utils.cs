@@ -36,8 +36,7 @@ namespace SW_MOTE
             int polynomio = 0xA001;
             int crc = 0xC181;
             byte Temp;
-            int n = offset;
-            for (; n < size; n++)
+            for (int n = offset; n < size; n++)
             {
                 crc = crc ^ (buffer[n] & 0xFF);
                 for (int x = 0; x < 8; x++)
