@@ -432,10 +432,10 @@ namespace SW_MOTE
             this.serialMOTE = serialMOTE;
         }
 
-        public void AutoCal(Serial serialgerador, Serial serial)
+        public void AutoCal(Serial serialgerador, Serial serialMOTE)
         {
             this.serialgerador = serialgerador;
-            serialMOTE = serial;
+            this.serialMOTE = serialMOTE;
             myTimer.Interval = 200;
             myTimer.Tick -= myTimerTick; //o timer é estático: só a calibração atual fica nele
             myTimerTick = new EventHandler(AutoCalTimer);
@@ -605,12 +605,12 @@ namespace SW_MOTE
                 XTEAEncrypt(outmac, mchave);
             }
         }
-        public void RSSI(Serial serialgerador, Serial serial)
+        public void RSSI(Serial serialgerador, Serial serialMOTE)
         {
             janela.RSSIDone = 0;
             janela.RSSI_request = 1;
             this.serialgerador = serialgerador;
-            serialMOTE = serial;
+            this.serialMOTE = serialMOTE;
             byte NUM_PKTS = 0x78;
             int posicao = 0;
             byte[] pkt = new byte[256];
